@@ -61,11 +61,11 @@ public static class MediaSlots
         if (card == null)
             return null;
         var making = KeyframeMakings.Of(card);
-        // Each slot is refused for one making only: StartImage for UploadedClip and File for
+        // Each slot is refused for one making only: StartImage for SuppliedFile and File for
         // Generated. Every other making passes both.
         return slot switch
         {
-            MediaSlotKind.StartImage when making == KeyframeMaking.UploadedClip =>
+            MediaSlotKind.StartImage when making == KeyframeMaking.SuppliedFile =>
                 $"Shot {card.ShotName()} is a supplied-file shot: its picture or recording goes in the File slot, not StartImage.",
             MediaSlotKind.File when making == KeyframeMaking.Generated =>
                 $"Shot {card.ShotName()} is a generated shot: it has no File slot. Use StartImage for its start image and Clip for its clip.",

@@ -189,7 +189,7 @@ public sealed class MediaTools(
                     && row.Kind != Files.FileKind.Video
                     && storyboard.Keyframes.FirstOrDefault(card => card._id == owner)
                         is { } motionCard
-                    && KeyframeMakings.Of(motionCard) == KeyframeMaking.FromSuppliedFile
+                    && KeyframeMakings.Of(motionCard) == KeyframeMaking.SuppliedFile
                 )
                 {
                     throw new McpException(

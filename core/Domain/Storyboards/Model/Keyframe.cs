@@ -58,6 +58,9 @@ public sealed class Keyframe
     public Guid? CardImageMediaItemID { get; set; }
     public PictureBaseline? PictureBaseline { get; set; }
 
+    /// <summary>The card's shot name: its label, else its place in the storyboard's order.</summary>
+    public string ShotName() => string.IsNullOrWhiteSpace(Label) ? Sequence.ToString() : Label.Trim();
+
     /// <summary>A copy that shares no list with this card.</summary>
     public Keyframe Copy()
     {

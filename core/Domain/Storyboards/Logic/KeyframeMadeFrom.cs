@@ -2,13 +2,6 @@ using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 
 namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 
-public static class KeyframeNames
-{
-    /// <summary>The card's shot name: its label, else its place in the storyboard's order.</summary>
-    public static string ShotName(this Keyframe card) =>
-        string.IsNullOrWhiteSpace(card.Label) ? card.Sequence.ToString() : card.Label.Trim();
-}
-
 /// <summary>How a card's picture comes to be.</summary>
 public static class KeyframeMakings
 {
