@@ -65,7 +65,7 @@ public sealed class TakeReviewTools
         var take = item.Take
             ?? throw new McpException($"The media item {mediaItemID} is not a take, so it cannot be reviewed.");
 
-        if (take.Target.Kind is not (TakeTargetKind.StartImage or TakeTargetKind.Clip))
+        if (take.Target.Kind is not (Core.Domain.Storyboards.Model.TakeTargetKind.Keyframe or Core.Domain.Storyboards.Model.TakeTargetKind.Clip))
             throw new McpException($"A {take.Target.Kind} take is not reviewed: only a start image or a clip is.");
 
         ReviewPacket packet;
