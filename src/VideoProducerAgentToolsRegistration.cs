@@ -130,7 +130,7 @@ public static class VideoProducerAgentToolsRegistration
 
     /// Registers the project tools for a chat project's session.
     public static IMcpServerBuilder WithVideoProducerProjectTools(this IMcpServerBuilder builder) =>
-        builder.WithTools(ProjectToolTypes);
+        builder.WithTools((IEnumerable<Type>)ProjectToolTypes);
 
     /// Registers a judging implementation as a singleton, and the review tools the first time; without a judging implementation there is no such tool.
     public static IMcpServerBuilder WithVideoProducerTakeReviewer<T>(this IMcpServerBuilder builder)
@@ -144,7 +144,7 @@ public static class VideoProducerAgentToolsRegistration
             ServiceDescriptor.Singleton<TELTATRO.VideoProducerContext.Core.Domain.MediaItems.ITakeReviewer, T>());
         return wasRegistered
             ? builder
-            : builder.WithTools(ReviewToolTypes);
+            : builder.WithTools((IEnumerable<Type>)ReviewToolTypes);
     }
 
     /// Whether a judging implementation is registered.

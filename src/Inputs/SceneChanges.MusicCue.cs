@@ -24,9 +24,6 @@ public sealed partial class SceneChanges
             scene.MusicCue = new MusicCue();
             return;
         }
-        if (MusicCueTempoBPM < 0)
-            throw new McpException($"musicCueTempoBPM {MusicCueTempoBPM} is not a tempo: give the beats per minute, " +
-                "or 0 to clear it. Nothing was saved.");
         // The join is parsed before anything is written, so an unknown name leaves the cue untouched.
         MusicCueJoin? join = MusicCueJoin == null ? null : Names.Parse<MusicCueJoin>(MusicCueJoin, "musicCueJoin");
         // Continuing needs a cue before it to continue. False needs nothing: the scene has its own cue.

@@ -95,13 +95,10 @@ public sealed class AnimaticRefusedException(string message) : Exception(message
 public static class AnimaticApprovalRules
 {
     /// <summary>Records version as the newest built. An approval stays as it is: a newer build does not put it out of
-    /// date. Refused below 1, or below the build already recorded.</summary>
+    /// date. Refused below 1.</summary>
     public static void RecordBuilt(Storyboard storyboard, int version)
     {
         RequireVersion(version);
-        if (storyboard.AnimaticBuiltVersion is int built && version < built)
-            throw new AnimaticRefusedException(
-                $"Animatic v{built} is already recorded as built, so v{version} is not the newest build. Record the version of the timeline just built.");
         storyboard.AnimaticBuiltVersion = version;
     }
 
