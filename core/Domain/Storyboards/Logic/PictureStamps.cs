@@ -37,8 +37,8 @@ public static class PictureStamps
     /// <summary>Every record of the storyboard with a linked picture.</summary>
     public static IEnumerable<PictureRecord> Of(Storyboard storyboard) =>
         Records(storyboard)
-            .Where(record => Picture(record) is not null)
-            .Select(record => new PictureRecord(IdOf(record), BaselineOf(record), TextsOf(record)));
+            .Where(record => record.ImageMediaItemID is not null)
+            .Select(record => new PictureRecord(record._id, record.PictureBaseline, TextsOf(record)));
 
     /// <summary>The fields whose text now differs from the baseline; null when none does or there is no baseline.</summary>
     public static PictureChange? ChangeOf(PictureRecord record)
@@ -57,35 +57,21 @@ public static class PictureStamps
     /// <summary>Takes the record's text now as its picture's baseline; false when no record with that id has a picture.</summary>
     public static bool Confirm(Storyboard storyboard, Guid id, IPictureChangeSource source, DateTimeOffset now)
     {
-        var record = Records(storyboard).FirstOrDefault(candidate => IdOf(candidate) == id && Picture(candidate) is not null);
+        var record = Records(storyboard).FirstOrDefault(candidate => candidate._id == id && candidate.ImageMediaItemID is not null);
         if (record is null)
             return false;
         var baseline = Baseline(record);
         baseline.StampedAt = now;
         baseline.StampedBy = source.Name;
-        Restamp(record, baseline);
+        record.PictureBaseline = baseline;
         return true;
     }
 
     /// <summary>A new baseline of the record's text now.</summary>
-    internal static PictureBaseline Baseline(object record) =>
+    internal static PictureBaseline Baseline(IPictured record) =>
         new() { Fields = TextsOf(record).ToDictionary(text => text.Field, text => text.Text) };
 
-    internal static void Restamp(object record, PictureBaseline? baseline)
-    {
-        switch (record)
-        {
-            case Keyframe card: card.PictureBaseline = baseline; break;
-            case CharacterSheet sheet: sheet.PictureBaseline = baseline; break;
-            case CharacterVariant variant: variant.PictureBaseline = baseline; break;
-            case Prop prop: prop.PictureBaseline = baseline; break;
-            case PropState state: state.PictureBaseline = baseline; break;
-            case Location location: location.PictureBaseline = baseline; break;
-            case LocationView view: view.PictureBaseline = baseline; break;
-        }
-    }
-
-    internal static IEnumerable<object> Records(Storyboard storyboard) =>
+    internal static IEnumerable<IPictured> Records(Storyboard storyboard) =>
     [
         .. storyboard.Keyframes,
         .. storyboard.CharacterSheets,
@@ -96,44 +82,8 @@ public static class PictureStamps
         .. storyboard.Locations.SelectMany(location => location.Views),
     ];
 
-    internal static Guid? Picture(object record) => record switch
-    {
-        Keyframe card => card.ImageMediaItemID,
-        CharacterSheet sheet => sheet.ImageMediaItemID,
-        CharacterVariant variant => variant.ImageMediaItemID,
-        Prop prop => prop.ImageMediaItemID,
-        PropState state => state.ImageMediaItemID,
-        Location location => location.ImageMediaItemID,
-        LocationView view => view.ImageMediaItemID,
-        _ => null,
-    };
-
-    internal static Guid IdOf(object record) => record switch
-    {
-        Keyframe card => card._id,
-        CharacterSheet sheet => sheet._id,
-        CharacterVariant variant => variant._id,
-        Prop prop => prop._id,
-        PropState state => state._id,
-        Location location => location._id,
-        LocationView view => view._id,
-        _ => Guid.Empty,
-    };
-
-    internal static PictureBaseline? BaselineOf(object record) => record switch
-    {
-        Keyframe card => card.PictureBaseline,
-        CharacterSheet sheet => sheet.PictureBaseline,
-        CharacterVariant variant => variant.PictureBaseline,
-        Prop prop => prop.PictureBaseline,
-        PropState state => state.PictureBaseline,
-        Location location => location.PictureBaseline,
-        LocationView view => view.PictureBaseline,
-        _ => null,
-    };
-
     /// <summary>The text a record's picture is drawn from, field by field.</summary>
-    internal static List<PictureText> TextsOf(object record) => record switch
+    internal static List<PictureText> TextsOf(IPictured record) => record switch
     {
         Keyframe card =>
         [

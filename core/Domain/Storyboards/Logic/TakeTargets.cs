@@ -13,13 +13,8 @@ public static class TakeTargets
     public static Guid? LinkedMediaID(Storyboard storyboard, TakeTarget? target) =>
         target is null ? null : Record(storyboard, target) switch
         {
-            Keyframe card => target.Kind == TakeTargetKind.Clip ? card.AssetMediaItemID : card.ImageMediaItemID,
-            CharacterSheet sheet => sheet.ImageMediaItemID,
-            CharacterVariant variant => variant.ImageMediaItemID,
-            Location location => location.ImageMediaItemID,
-            LocationView view => view.ImageMediaItemID,
-            Prop prop => prop.ImageMediaItemID,
-            PropState state => state.ImageMediaItemID,
+            Keyframe card when target.Kind == TakeTargetKind.Clip => card.AssetMediaItemID,
+            { } record => record.ImageMediaItemID,
             _ => null,
         };
 
@@ -29,34 +24,13 @@ public static class TakeTargets
     {
         var record = Record(storyboard, target)
             ?? throw new InvalidOperationException($"There is no {target.Kind} record {target.SubjectID}.");
-        switch (record)
+        if (record is Keyframe card && target.Kind == TakeTargetKind.Clip)
         {
-            case Keyframe card when target.Kind == TakeTargetKind.Clip:
-                card.AssetMediaItemID = mediaItemID;
-                return;
-            case Keyframe card:
-                card.ImageMediaItemID = mediaItemID;
-                break;
-            case CharacterSheet sheet:
-                sheet.ImageMediaItemID = mediaItemID;
-                break;
-            case CharacterVariant variant:
-                variant.ImageMediaItemID = mediaItemID;
-                break;
-            case Location location:
-                location.ImageMediaItemID = mediaItemID;
-                break;
-            case LocationView view:
-                view.ImageMediaItemID = mediaItemID;
-                break;
-            case Prop prop:
-                prop.ImageMediaItemID = mediaItemID;
-                break;
-            case PropState state:
-                state.ImageMediaItemID = mediaItemID;
-                break;
+            card.AssetMediaItemID = mediaItemID;
+            return;
         }
-        PictureStamps.Restamp(record, mediaItemID is null ? null : PictureStamps.Baseline(record));
+        record.ImageMediaItemID = mediaItemID;
+        record.PictureBaseline = mediaItemID is null ? null : PictureStamps.Baseline(record);
     }
 
     /// <summary>Every file id the storyboard links anywhere.</summary>
@@ -65,12 +39,9 @@ public static class TakeTargets
         IEnumerable<Guid?> ids =
         [
             storyboard.BasePrompt.StyleReferenceMediaItemID,
-            .. storyboard.Keyframes.SelectMany(card => new[]
-                { card.ImageMediaItemID, card.EndImageMediaItemID, card.AssetMediaItemID, card.CardImageMediaItemID }),
-            .. storyboard.CharacterSheets.SelectMany(sheet =>
-                new[] { sheet.ImageMediaItemID, sheet.StarterMediaItemID }.Concat(sheet.Variants.Select(variant => variant.ImageMediaItemID))),
-            .. storyboard.Props.SelectMany(prop => prop.States.Select(state => state.ImageMediaItemID).Prepend(prop.ImageMediaItemID)),
-            .. storyboard.Locations.SelectMany(location => location.Views.Select(view => view.ImageMediaItemID).Prepend(location.ImageMediaItemID)),
+            .. PictureStamps.Records(storyboard).Select(record => record.ImageMediaItemID),
+            .. storyboard.Keyframes.SelectMany(card => new[] { card.EndImageMediaItemID, card.AssetMediaItemID, card.CardImageMediaItemID }),
+            .. storyboard.CharacterSheets.Select(sheet => sheet.StarterMediaItemID),
         ];
         return [.. ids.OfType<Guid>()];
     }
@@ -94,7 +65,7 @@ public static class TakeTargets
         storyboard.Locations.FirstOrDefault(location => location.Views.Any(view => view._id == viewID));
 
     /// <summary>The record a target names, or null.</summary>
-    private static object? Record(Storyboard storyboard, TakeTarget target) => target.Kind switch
+    private static IPictured? Record(Storyboard storyboard, TakeTarget target) => target.Kind switch
     {
         TakeTargetKind.Keyframe or TakeTargetKind.Clip => storyboard.Keyframes.FirstOrDefault(card => card._id == target.SubjectID),
         TakeTargetKind.CharacterCore => storyboard.CharacterSheets.FirstOrDefault(sheet => sheet._id == target.SubjectID),

@@ -1,7 +1,7 @@
 namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 
 /// <summary>A storyboard card: one video shot.</summary>
-public sealed class Keyframe
+public sealed class Keyframe : IPictured
 {
     public Guid _id { get; set; }
     public Guid StoryboardID { get; set; }

@@ -31,7 +31,7 @@ public sealed class MusicCue
         && Join == default && !ContinuesPrevious;
 }
 
-public sealed class CharacterSheet
+public sealed class CharacterSheet : IPictured
 {
     public Guid _id { get; set; }
     public string? Name { get; set; }
@@ -50,7 +50,7 @@ public sealed class CharacterSheet
 }
 
 /// <summary>An outfit of a character.</summary>
-public sealed class CharacterVariant
+public sealed class CharacterVariant : IPictured
 {
     public Guid _id { get; set; }
     public string? Outfit { get; set; }
@@ -68,7 +68,7 @@ public sealed class CharacterAccent
 }
 
 /// <summary>A recurring object in the film.</summary>
-public sealed class Prop
+public sealed class Prop : IPictured
 {
     public Guid _id { get; set; }
     public string? Name { get; set; }
@@ -84,7 +84,7 @@ public sealed class Prop
 }
 
 /// <summary>The same prop looking different.</summary>
-public sealed class PropState
+public sealed class PropState : IPictured
 {
     public Guid _id { get; set; }
     public string? Name { get; set; }
@@ -93,7 +93,7 @@ public sealed class PropState
     public PictureBaseline? PictureBaseline { get; set; }
 }
 
-public sealed class Location
+public sealed class Location : IPictured
 {
     public Guid _id { get; set; }
     public string? Name { get; set; }
@@ -108,7 +108,7 @@ public sealed class Location
 }
 
 /// <summary>The same place drawn differently.</summary>
-public sealed class LocationView
+public sealed class LocationView : IPictured
 {
     public Guid _id { get; set; }
     public string? Name { get; set; }
@@ -133,6 +133,14 @@ public sealed class CameraControl
     public string? Angle { get; set; }
     public string? Movement { get; set; }
     public string? Lens { get; set; }
+}
+
+/// <summary>A record with a picture of its own: the picture's link and the baseline of the text it was drawn from.</summary>
+public interface IPictured
+{
+    Guid _id { get; }
+    Guid? ImageMediaItemID { get; set; }
+    PictureBaseline? PictureBaseline { get; set; }
 }
 
 /// <summary>The picture-driving text of a record when its picture was linked, and who changed it since.</summary>

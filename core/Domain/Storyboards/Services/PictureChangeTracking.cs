@@ -11,13 +11,13 @@ public static class PictureChangeTracking
     /// as stored before the save, or null for a new one.</summary>
     public static void Credit(Storyboard? stored, Storyboard incoming, IPictureChangeSource source, DateTimeOffset now)
     {
-        var before = stored is null ? [] : PictureStamps.Records(stored).ToDictionary(PictureStamps.IdOf);
+        var before = stored is null ? [] : PictureStamps.Records(stored).ToDictionary(record => record._id);
         foreach (var record in PictureStamps.Records(incoming))
         {
-            if (PictureStamps.BaselineOf(record) is not { } baseline)
+            if (record.PictureBaseline is not { } baseline)
                 continue;
             var texts = PictureStamps.TextsOf(record);
-            var was = before.TryGetValue(PictureStamps.IdOf(record), out var old) ? PictureStamps.TextsOf(old) : null;
+            var was = before.TryGetValue(record._id, out var old) ? PictureStamps.TextsOf(old) : null;
             if (was is not null && was.SequenceEqual(texts))
                 continue;
             var departs = texts.Any(text => (baseline.Fields.GetValueOrDefault(text.Field) ?? "") != text.Text);
