@@ -75,6 +75,8 @@ public sealed class JobTests : IAsyncLifetime
     [Fact]
     public async Task Job02_create_storyboard_keeps_it_on_the_project_record_for_the_next_start()
     {
+        Assert.Contains("has no storyboard yet", await _tools.Refusal("get_storyboard"));
+        Assert.Contains("has no storyboard yet", await _tools.Refusal("list_media", $$"""{"projectID":"{{_project}}"}"""));
         var board = await Board();
         Assert.Equal(("Launch", "SB-0001"), ((string)board["title"]!, (string)board["friendlyID"]!));
         Assert.Contains("already has a storyboard", await _tools.Refusal("create_storyboard", """{"title":"Again"}"""));
