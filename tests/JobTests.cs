@@ -376,16 +376,20 @@ public sealed class JobTests : IAsyncLifetime
         await Board();
         var lamp = (string)(await _tools.Call("upsert_prop", """{"changes":{"name":"Lamp"}}"""))["_id"]!;
         var image = await Linked("Prop", lamp, OnDisk("props/lamp.png"));
+        var unnamed = (string)(await _tools.Call("upsert_character_sheet", """{"changes":{}}"""))["_id"]!;
+        await Linked("CharacterSheet", unnamed, "props/lamp.png");
 
         var other = Guid.NewGuid();
         await using (var there = await ToolSession.Start(_root, other))
         {
             await there.Call("create_storyboard", """{"title":"Sequel"}""");
+            await there.Call("upsert_character_sheet", """{"changes":{}}""");
             await there.Call("upsert_prop", """{"changes":{"name":"lamp"}}""");
         }
         var copy = await _tools.Call("copy_media_to_project", $$"""{"sourceProjectID":"{{_project}}","mediaItemID":"{{image}}","targetProjectID":"{{other}}"}""");
         Assert.Equal("storyboards/SB-0002/props/lamp.png", (string)copy["relativePath"]!);
         Assert.Equal("prop lamp", (string)copy["linked"]![0]!["label"]!);
+        Assert.Equal("character sheet ", (string)copy["slotsWithNoMatch"]![0]!);
         var props = (await _tools.Call("get_project_storyboard", $$"""{"projectID":"{{other}}","part":"props"}"""))["props"]!;
         Assert.Equal((string)copy["mediaItemID"]!, (string)props[0]!["imageMediaItemID"]!);
     }

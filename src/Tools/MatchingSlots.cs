@@ -83,8 +83,8 @@ public static class MatchingSlots
     private static Slot Named(MediaSlotKind kind, Guid ownerID, string what, params string[] names)
     {
         // HasName is true only when every part is non-empty after trimming: sheet "Hero" with
-        // outfit " " gives "outfit Hero, " and HasName false.
-        var parts = names.Select(name => name.Trim()).ToList();
+        // outfit " " gives "outfit Hero, " and HasName false. A name never set counts as blank.
+        var parts = names.Select(name => (name ?? "").Trim()).ToList();
 
         return new Slot(kind, ownerID, what + " " + string.Join(", ", parts), parts.All(name => name.Length > 0));
     }
