@@ -181,9 +181,10 @@ public sealed class JobTests : IAsyncLifetime
     {
         await Board();
         var first = await Card("""{"label":"A"}""");
-        await Card("""{"label":"C"}""");
+        await Card("""{"label":"C","sceneNumber":2}""");
         var added = await _tools.Call("add_card", $$"""{"afterCardID":"{{first}}","changes":{"label":"B","title":"Middle"} }""");
         Assert.Equal(["A", "B", "C"], added["cards"]!.AsArray().Select(card => (string)card!["shot"]!));
+        Assert.Equal(1, (int)added["card"]!["sceneNumber"]!);
 
         var moved = await _tools.Call("move_card", $$"""{"cardID":"{{first}}","position":9}""");
         Assert.Equal(["B", "C", "A"], moved["cards"]!.AsArray().Select(card => (string)card!["shot"]!));

@@ -74,7 +74,7 @@ public sealed class CardTools(StoryboardToolbox toolbox)
                 {
                     _id = Guid.NewGuid(),
                     StoryboardID = storyboard._id,
-                    SceneNumber = ordered.LastOrDefault()?.SceneNumber ?? 1,
+                    SceneNumber = ordered.ElementAtOrDefault(afterIndex)?.SceneNumber ?? 1,
                     DurationSeconds = 5,
                 };
                 // The check runs before ApplyTo and the save, so an unknown source image saves
