@@ -32,9 +32,9 @@ public sealed class CrossProjectReadTools(IProjectStoryboardLookup projects, ISt
 		"record type). Nothing here changes a record: to change a project, call the write tool with the project's _id as projectID.")]
 	public Task<string> GetProjectStoryboard(
 		[Description("The project's _id.")] Guid projectID,
-		[Description("Only this card: its _id or its shot name. The reply has card and the linkedMedia it names.")] string? card = null,
-		[Description("Only this scene, by number: the scene record (when there is one) and its cards in order, with the linkedMedia they name.")] int? scene = null,
-		[Description("Only one record type: basePrompt, characterSheets, props, locations, scenes or keyframes (the cards), with the linkedMedia it names.")] string? part = null,
+		[Description(StoryboardReadout.CardHelp)] string? card = null,
+		[Description(StoryboardReadout.SceneHelp)] int? scene = null,
+		[Description(StoryboardReadout.PartHelp)] string? part = null,
 		CancellationToken token = default) =>
 		ToolFailures.Run(logger, "Could not read the project's storyboard", async () =>
 		{
@@ -103,15 +103,15 @@ public sealed class CrossProjectReadTools(IProjectStoryboardLookup projects, ISt
 	public Task<string> ListProjectMedia(
 		[Description("The project's _id.")] Guid projectID,
 		[Description("Only files whose path or caption contains this text.")] string? filter = null,
-		[Description("true replies with counts only: the number of files by kind and by folder (folders relative to the media folder; \".\" is the media folder itself). Use it first on a large pool.")] bool? summary = null,
-		[Description("Only files in this folder or below it, relative to the media folder (such as renders or clips/scene-2).")] string? folder = null,
-		[Description("Only files of this kind: Image, Video, Audio, Document, PDF or Other.")] string? kind = null,
-		[Description("Only files of one shot: the card's _id or its shot name. Matches the shot's linked files and every take made for it.")] string? shot = null,
-		[Description("true for only the files the plan uses (isUsed), false for only the unused ones.")] bool? used = null,
-		[Description("Only files made or changed on or after this date (yyyy-MM-dd, or a full ISO date and time).")] string? since = null,
-		[Description("true orders the files newest first (by when the take was made, else when the file changed).")] bool? newestFirst = null,
-		[Description("Paging: skip this many files (the nextOffset of the previous reply).")] int? offset = null,
-		[Description("Paging: at most this many files (default 40, at most 200).")] int? limit = null,
+		[Description(MediaListing.SummaryHelp)] bool? summary = null,
+		[Description(MediaListing.FolderHelp)] string? folder = null,
+		[Description(MediaListing.KindHelp)] string? kind = null,
+		[Description(MediaListing.ShotHelp)] string? shot = null,
+		[Description(MediaListing.UsedHelp)] bool? used = null,
+		[Description(MediaListing.SinceHelp)] string? since = null,
+		[Description(MediaListing.NewestFirstHelp)] bool? newestFirst = null,
+		[Description(MediaListing.OffsetHelp)] int? offset = null,
+		[Description(MediaListing.LimitHelp)] int? limit = null,
 		CancellationToken token = default) =>
 		ToolFailures.Run(logger, "Could not list the project's media", async () =>
 		{

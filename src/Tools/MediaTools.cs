@@ -63,35 +63,23 @@ public sealed class MediaTools(
         [Description("Only files whose path or caption contains this text.")]
             string? filter = null,
         [Description(ProjectIDHelp)] Guid? projectID = null,
-        [Description(
-            "true replies with counts only: the number of files by kind and by folder (folders relative to the media folder; \".\" is the media folder itself). Use it first on a large pool."
-        )]
+        [Description(MediaListing.SummaryHelp)]
             bool? summary = null,
-        [Description(
-            "Only files in this folder or below it, relative to the media folder (such as renders or clips/scene-2)."
-        )]
+        [Description(MediaListing.FolderHelp)]
             string? folder = null,
-        [Description("Only files of this kind: Image, Video, Audio, Document, PDF or Other.")]
+        [Description(MediaListing.KindHelp)]
             string? kind = null,
-        [Description(
-            "Only files of one shot: the card's _id or its shot name. Matches the shot's linked files and every take made for it."
-        )]
+        [Description(MediaListing.ShotHelp)]
             string? shot = null,
-        [Description(
-            "true for only the files the plan uses (isUsed), false for only the unused ones."
-        )]
+        [Description(MediaListing.UsedHelp)]
             bool? used = null,
-        [Description(
-            "Only files made or changed on or after this date (yyyy-MM-dd, or a full ISO date and time)."
-        )]
+        [Description(MediaListing.SinceHelp)]
             string? since = null,
-        [Description(
-            "true orders the files newest first (by when the take was made, else when the file changed)."
-        )]
+        [Description(MediaListing.NewestFirstHelp)]
             bool? newestFirst = null,
-        [Description("Paging: skip this many files (the nextOffset of the previous reply).")]
+        [Description(MediaListing.OffsetHelp)]
             int? offset = null,
-        [Description("Paging: at most this many files (default 40, at most 200).")]
+        [Description(MediaListing.LimitHelp)]
             int? limit = null,
         CancellationToken token = default
     ) =>
@@ -274,9 +262,7 @@ public sealed class MediaTools(
         "Saves at once and returns the chosen take and the whole ranking, best first."
     )]
     public Task<string> LinkBestTake(
-        [Description(
-            "Only files of one shot: the card's _id or its shot name. Matches the shot's linked files and every take made for it."
-        )]
+        [Description(MediaListing.ShotHelp)]
             string shot,
         [Description("The _ids of the takes of the round, from list_media; at least one.")]
             List<Guid> mediaItemIDs,

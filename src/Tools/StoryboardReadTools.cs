@@ -30,9 +30,9 @@ public sealed class StoryboardReadTools
 	[McpServerTool(Name = "get_storyboard", ReadOnly = true),
 	 Description("Reads the whole storyboard: title, base prompt, character sheets with outfits, props with states (each prop's main image and each state's image are media item ids, with the take of each in linkedMedia), locations with views, scenes, and the cards in order with each card's fields, props and linked media. Every record has an _id: use it, never a name, to point at a record. Each card carries madeFromState: none, notMade, current, sourceReplaced (the source shot's image changed after this one was made: offer to redo it, never redo it on your own), sourceNotMade (the source shot has no image yet: make that first) or sourceMissing (the source shot or image is gone). A record whose picture-driving text changed after its picture was linked carries pictureMayBeOutOfDate: true and pictureChange (fields, each with field, label, was and now, then changedBy and changedAt); check the picture against the text, then make a new picture or clear the flag with confirm_picture. animaticApproval says whether an animatic is approved: notApproved, approved (with its version), or outOfDate with each change since named (a shot added, removed or re-timed, or a caption changed), and builtVersion, the newest animatic built (absent when none is); they are set with set_animatic_built and set_animatic_approved. On a large storyboard read only what you need: card (one card), scene (one scene's cards) or part (one record type).")]
 	public Task<string> GetStoryboard(
-		[Description("Only this card: its _id or its shot name. The reply has card and the linkedMedia it names.")] string? card = null,
-		[Description("Only this scene, by number: the scene record (when there is one) and its cards in order, with the linkedMedia they name.")] int? scene = null,
-		[Description("Only one record type: basePrompt, characterSheets, props, locations, scenes or keyframes (the cards), with the linkedMedia it names.")] string? part = null,
+		[Description(StoryboardReadout.CardHelp)] string? card = null,
+		[Description(StoryboardReadout.SceneHelp)] int? scene = null,
+		[Description(StoryboardReadout.PartHelp)] string? part = null,
 		CancellationToken token = default) =>
 		_toolbox.Read("read the storyboard", async () =>
 		{
@@ -55,7 +55,7 @@ public sealed class StoryboardReadTools
 			StoryboardReadout.Script(await _toolbox.Load(ct: token)).ToJsonString());
 
 	[McpServerTool(Name = "get_music_brief", ReadOnly = true),
-	 Description("Reads the film's music plan in running order, with real times from the cards' seconds: each cue's start, end and length, its mood, tempo in beats per minute and join (CarriesThrough, ChangesOnCut or DropsOut: how it meets what follows), the scenes and shots it covers, and every music hit's film time and note. Make the music track from this, one cue at a time at the length given, and place it by these times; never type a frame number by hand. A scene's cue is set with upsert_scene (musicCue keys) and a shot's hit with update_card (musicHitSeconds, musicHitNote). Clips still carry no music.")]
+	 Description(StoryboardReadout.MusicBriefHelp)]
 	public Task<string> GetMusicBrief(CancellationToken token = default) =>
 		_toolbox.Read("read the music brief", async () =>
 			StoryboardReadout.Music(await _toolbox.Load(ct: token)).ToJsonString());
