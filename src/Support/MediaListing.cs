@@ -100,7 +100,7 @@ public sealed record MediaListing
     reply["offset"] = offset;
     // The items go through the shared serializer and are then deep-cloned, because a JsonNode that
     // already has a parent cannot be added to another object.
-    reply["items"] = ToolJson.Node(new { items = page.Select(row => (object)MediaSummary.Of(row, storyboard)).ToList() })["items"]!.DeepClone();
+    reply["items"] = ToolJson.Node(new { items = page.Select(row => MediaSummary.Of(row, storyboard)).ToList() })["items"]!.DeepClone();
     // nextOffset is set only while matches remain. With 95 matches and a limit of 40, offset 40
     // gives nextOffset 80, and offset 80 returns 15 files and no nextOffset.
     if (offset + page.Count < matching.Count)

@@ -1,12 +1,11 @@
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 using FileKind = TELTATRO.FilesContext.Core.Files.FileKind;
-using MediaKind = TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model.MediaItem;
+using MediaItem = TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model.MediaItem;
 
 namespace TELTATRO.VideoProducerContext.AgentTools.Support;
 
 /// <summary>
-/// ### AI: Overview
 /// The slot vocabulary of the agent tools: which file kinds a slot accepts, which slots are
 /// a card's own property and which are takes, and how to read, check and write a slot's
 /// linked media item on a storyboard.
@@ -147,13 +146,12 @@ public static class MediaSlots
 }
 
 /// <summary>
-/// ### AI: Overview
 /// The shape an agent sees for one media item: its file, where it is used on the storyboard,
 /// its take details and review, and the style it was made with.
 /// </summary>
 public static class MediaSummary
 {
-    public static object Of(MediaKind item, Storyboard storyboard = null)
+    public static object Of(MediaItem item, Storyboard storyboard = null)
     {
         // Without a storyboard, uses stay empty, so isUsed is just the stored flag and usedIn is
         // null.
@@ -219,6 +217,6 @@ public static class MediaSummary
     /// <summary>
     /// Whether the item is used on this storyboard: linked anywhere, or picked up by a prop.
     /// </summary>
-    public static bool IsUsed(MediaKind item, Storyboard storyboard) =>
+    public static bool IsUsed(MediaItem item, Storyboard storyboard) =>
         item.IsUsed || MediaUses.Of(storyboard, item._id).Props.Count > 0;
 }

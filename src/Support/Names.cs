@@ -1,7 +1,6 @@
 namespace TELTATRO.VideoProducerContext.AgentTools.Support;
 
 /// <summary>
-/// ### AI: Overview
 /// Tolerant string-to-enum for tool arguments: case-insensitive, with spaces, hyphens and
 /// underscores ignored.
 ///

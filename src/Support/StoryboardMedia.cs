@@ -7,7 +7,6 @@ using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 namespace TELTATRO.VideoProducerContext.AgentTools.Support;
 
 /// <summary>
-/// ### AI: Overview
 /// The media items a storyboard links: everything the take shelves link plus the item each
 /// shot was made from — per storyboard, so the agent never browses another project's media.
 /// </summary>

@@ -136,7 +136,7 @@ public sealed class CrossProjectReadTools(IProjectStoryboardLookup projects, ISt
 					projectID = project.ProjectID,
 					projectTitle = project.Title,
 					mediaFolder = storyboard.BinFolder,
-					media = visible.Select(row => (object)MediaSummary.Of(row, storyboard)).ToList(),
+					media = visible.Select(row => MediaSummary.Of(row, storyboard)).ToList(),
 				});
 			return StoryboardToolbox.Named(project, listing.Reply(storyboard, visible).ToJsonString());
 		});

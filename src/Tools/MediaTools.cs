@@ -115,7 +115,7 @@ public sealed class MediaTools(
                         new
                         {
                             folder = storyboard.BinFolder,
-                            media = rows.Select(row => (object)MediaSummary.Of(row, storyboard))
+                            media = rows.Select(row => MediaSummary.Of(row, storyboard))
                                 .ToList(),
                         }
                     );
