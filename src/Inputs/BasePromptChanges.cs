@@ -5,8 +5,6 @@ using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 
 namespace TELTATRO.VideoProducerContext.AgentTools.Inputs;
 
-#region Curated context
-
 /// <summary>
 /// Null means not sent and keeps the stored value; an empty string is not null, so it replaces the
 /// stored text and clears it.
@@ -77,7 +75,7 @@ public sealed class BasePromptChanges
     int? resultingBudget = CreditBudget is not { } sent
      ? prompt.CreditBudget
      : sent <= 0
-      ? (int?)null
+      ? null
       : sent;
 
     // Only a request touching level, budget or AutomaticMode is judged, so an edit of text keys
@@ -174,5 +172,3 @@ public sealed class AccentChanges
       accent.Placement = Names.Parse<AccentPlacement>(Placement, "placement");
   }
 }
-
-#endregion
