@@ -62,7 +62,7 @@ public sealed class CardTools(StoryboardToolbox toolbox)
                 // empty. A -1 in that case is not an error.
                 var afterIndex = afterCardID == null
                     ? ordered.Count - 1
-                    : ordered.FindIndex(candidate => candidate._id == (Guid)afterCardID);
+                    : ordered.FindIndex(candidate => candidate._id == afterCardID);
                 // The error needs afterCardID, so an empty storyboard without one still takes the
                 // new card.
                 if (afterIndex < 0 && afterCardID != null)

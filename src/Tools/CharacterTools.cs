@@ -90,7 +90,7 @@ public sealed class CharacterTools
                 return new DeleteRequestItem
                 {
                     ID = sheet._id,
-                    Label = $"{CharacterNames(sheet)} ({sheet.Variants.Count} outfits)"
+                    Label = $"{CharacterName(sheet)} ({sheet.Variants.Count} outfits)"
                 };
             }).ToList();
             // This is reached only with an empty id list, because every listed id either yields an
@@ -122,7 +122,7 @@ public sealed class CharacterTools
                 items.Add(new()
                 {
                     ID = id,
-                    Label = $"{CharacterNames(owner)}, outfit {outfit.Outfit}"
+                    Label = $"{CharacterName(owner)}, outfit {outfit.Outfit}"
                 });
             }
             // As with sheets, only an empty id list gets here.
@@ -133,6 +133,6 @@ public sealed class CharacterTools
         });
 
     /// <summary>A character for the people's eyes: its name, or a placeholder.</summary>
-    private static string CharacterNames(CharacterSheet sheet)
+    private static string CharacterName(CharacterSheet sheet)
         => string.IsNullOrWhiteSpace(sheet.Name) ? "an unnamed character" : sheet.Name.Trim();
 }

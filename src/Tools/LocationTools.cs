@@ -87,7 +87,7 @@ public sealed class LocationTools(StoryboardToolbox toolbox)
                     // both to promote the view.
                     ID = view._id,
                     OwnerID = target._id,
-                    Label = $"{LocationNames(target)}: view {view.Name} becomes the main view",
+                    Label = $"{LocationName(target)}: view {view.Name} becomes the main view",
                 },
             ]).ToJson();
         });
@@ -111,7 +111,7 @@ public sealed class LocationTools(StoryboardToolbox toolbox)
                 .Select(location => new DeleteRequestItem
                 {
                     ID = location._id,
-                    Label = $"{LocationNames(location)} ({location.Views.Count} views)",
+                    Label = $"{LocationName(location)} ({location.Views.Count} views)",
                 })
                 .ToList();
 
@@ -147,7 +147,7 @@ public sealed class LocationTools(StoryboardToolbox toolbox)
                 items.Add(new DeleteRequestItem
                 {
                     ID = viewID,
-                    Label = $"{LocationNames(TakeTargets.OwnerOfView(storyboard, viewID)!)}, view {view.Name}",
+                    Label = $"{LocationName(TakeTargets.OwnerOfView(storyboard, viewID)!)}, view {view.Name}",
                 });
             }
 
@@ -162,6 +162,6 @@ public sealed class LocationTools(StoryboardToolbox toolbox)
     /// <summary>
     /// A blank or whitespace name shows as a placeholder, so labels never read as empty.
     /// </summary>
-    private static string LocationNames(Location location) =>
+    private static string LocationName(Location location) =>
         string.IsNullOrWhiteSpace(location.Name) ? "an unnamed location" : location.Name.Trim();
 }

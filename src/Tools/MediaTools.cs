@@ -162,10 +162,10 @@ public sealed class MediaTools(
                         $"There is no record {owner} that has a {kind} slot."
                     );
                 }
-                var by = MediaSlots.WrongMakingFor(storyboard, kind, owner);
-                if (by is not null)
+                var refusal = MediaSlots.WrongMakingFor(storyboard, kind, owner);
+                if (refusal is not null)
                 {
-                    throw new McpException(by);
+                    throw new McpException(refusal);
                 }
                 // Resolve may index a file that was not listed yet, and that index stays even when
                 // a check below refuses the link.
@@ -239,7 +239,7 @@ public sealed class MediaTools(
                         $"The link was saved, but the {kind} slot read straight after it holds {holds?.ToString() ?? "nothing"}: another writer changed it at the same moment. Read the record, then link again if it is still needed."
                     );
                 }
-                var id = await RecordTake(stored, kind, owner, row, previous, token);
+                var take = await RecordTake(stored, kind, owner, row, previous, token);
                 return ToolJson.Of(
                     new
                     {
@@ -247,7 +247,7 @@ public sealed class MediaTools(
                         ownerID = kind == MediaSlotKind.StyleReference ? null : (Guid?)owner,
                         mediaItemID = row._id,
                         relativePath = row.RelativePath,
-                        takeNumber = id?.Number,
+                        takeNumber = take?.Number,
                     }
                 );
             }
@@ -391,10 +391,10 @@ public sealed class MediaTools(
                 // whatever the card's making.
                 if (kind == MediaSlotKind.File)
                 {
-                    var by = MediaSlots.WrongMakingFor(storyboard, kind, owner);
-                    if (by is not null)
+                    var refusal = MediaSlots.WrongMakingFor(storyboard, kind, owner);
+                    if (refusal is not null)
                     {
-                        throw new McpException(by);
+                        throw new McpException(refusal);
                     }
                 }
                 // Clearing records no take and is not read back.
@@ -1152,7 +1152,7 @@ public sealed class MediaTools(
         await WriteSlot(stored, match.Kind, match.OwnerID, copyID, token);
         var saved = await Reload(target, token);
         // The copy's item is read again so RecordTake sees its current take and caption.
-        var id = await RecordTake(
+        var take = await RecordTake(
             saved,
             match.Kind,
             match.OwnerID,
@@ -1165,7 +1165,7 @@ public sealed class MediaTools(
             slot = match.Kind,
             ownerID = match.OwnerID,
             label = match.Label,
-            takeNumber = id?.Number,
+            takeNumber = take?.Number,
             replaced = previous == copyID ? null : previous,
         };
     }

@@ -73,11 +73,11 @@ public sealed class TakeReviewTools
         {
             packet = ReviewPackets.For(storyboard, take, rows);
         }
-        catch (InvalidOperationException oops)
+        catch (InvalidOperationException ex)
         {
             // A packet that cannot be built becomes a tool error that carries its reason back to
             // the agent.
-            throw new McpException("The take cannot be reviewed: " + oops.Message);
+            throw new McpException("The take cannot be reviewed: " + ex.Message);
         }
 
         // With no rulings source, the packet keeps whatever Rulings ReviewPackets set.
