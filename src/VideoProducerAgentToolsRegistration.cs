@@ -134,14 +134,14 @@ public static class VideoProducerAgentToolsRegistration
 
     /// Registers a judging implementation as a singleton, and the review tools the first time; without a judging implementation there is no such tool.
     public static IMcpServerBuilder WithVideoProducerTakeReviewer<T>(this IMcpServerBuilder builder)
-        where T : class, TELTATRO.VideoProducerContext.Core.Domain.MediaItems.ITakeReviewer
+        where T : class, ITakeReviewer
     {
         // This is read before Replace, because afterwards a reviewer is always registered. The
         // review tools are added only on the first call. A later call only swaps the
         // implementation and adds no second copy of the tools.
         var wasRegistered = builder.Services.HasVideoProducerTakeReviewer();
         builder.Services.Replace(
-            ServiceDescriptor.Singleton<TELTATRO.VideoProducerContext.Core.Domain.MediaItems.ITakeReviewer, T>());
+            ServiceDescriptor.Singleton<ITakeReviewer, T>());
         return wasRegistered
             ? builder
             : builder.WithTools((IEnumerable<Type>)ReviewToolTypes);
@@ -150,11 +150,11 @@ public static class VideoProducerAgentToolsRegistration
     /// Whether a judging implementation is registered.
     public static bool HasVideoProducerTakeReviewer(this IServiceCollection services) =>
         services.Any(descriptor =>
-            descriptor.ServiceType == typeof(TELTATRO.VideoProducerContext.Core.Domain.MediaItems.ITakeReviewer));
+            descriptor.ServiceType == typeof(ITakeReviewer));
 
     /// Whether the services can judge a take.
     public static bool HasVideoProducerTakeReviewer(this IServiceProvider provider) =>
-        provider.GetService<TELTATRO.VideoProducerContext.Core.Domain.MediaItems.ITakeReviewer>() is not null;
+        provider.GetService<ITakeReviewer>() is not null;
 
     /// Registers the tools that read any project by its id, for a session not attached to one.
     public static IMcpServerBuilder WithVideoProducerReadTools(this IMcpServerBuilder builder) =>

@@ -3,7 +3,7 @@ using TELTATRO.FilesContext.Core.Stores;
 namespace TELTATRO.VideoProducerContext.AgentTools.Hosting;
 
 /// <summary>
-/// Copies a video on this computer's disk.
+/// Copies a media file on this computer's disk.
 /// </summary>
 public sealed class LocalMediaFileCopier : IMediaFileCopier
 {

@@ -1,7 +1,7 @@
 namespace TELTATRO.VideoProducerContext.AgentTools.Hosting;
 
 /// <summary>
-/// Copying a video on disk in a host with no disk.
+/// Copying a media file on disk in a host with no disk.
 /// </summary>
 public sealed class UnavailableMediaFileCopier : IMediaFileCopier
 {

@@ -16,15 +16,15 @@ namespace TELTATRO.VideoProducerContext.AgentTools.Support;
 /// </summary>
 public static class StoryboardReadout
 {
-    /// <summary>What the read_storyboard parameters say, shown to an agent in its tool list.</summary>
+    /// <summary>What the get_storyboard parameters say, shown to an agent in its tool list.</summary>
     public const string CardHelp =
         "Only this card: its _id or its shot name. The reply has card and the linkedMedia it names.";
 
-    /// <summary>What the read_storyboard parameters say, shown to an agent in its tool list.</summary>
+    /// <summary>What the get_storyboard parameters say, shown to an agent in its tool list.</summary>
     public const string SceneHelp =
         "Only this scene, by number: the scene record (when there is one) and its cards in order, with the linkedMedia they name.";
 
-    /// <summary>What the read_storyboard parameters say, shown to an agent in its tool list.</summary>
+    /// <summary>What the get_storyboard parameters say, shown to an agent in its tool list.</summary>
     public const string PartHelp =
         "Only one record type: basePrompt, characterSheets, props, locations, scenes or keyframes (the cards), with the linkedMedia it names.";
 
@@ -55,7 +55,7 @@ public static class StoryboardReadout
         node["linkedMedia"] = ToolJson.Node(new
         {
             items = rows.Select(row => MediaSummary.Of(row, storyboard)).ToList()
-        })[ "items"]!.DeepClone();
+        })["items"]!.DeepClone();
 
         node["runningTime"] = RunningTime.Format(RunningTime.Total(storyboard));
 
@@ -125,7 +125,7 @@ public static class StoryboardReadout
         + "upsert_scene (musicCue keys) and a shot's hit with update_card (musicHitSeconds, musicHitNote). Clips still carry no music.";
 
     /// <summary>
-    /// Music_brief's reply: the plan in running order, with real times from the cards' seconds.
+    /// get_music_brief's reply: the plan in running order, with real times from the cards' seconds.
     /// </summary>
     public static JsonObject Music(Storyboard storyboard)
     {
@@ -377,7 +377,7 @@ public static class StoryboardReadout
 
         return new JsonArray(media
             .Where(row => row?["id"]?.GetValue<string>() is { } id && named.Contains(id))
-            .Select(row => (JsonNode?)row!.DeepClone())
+            .Select(row => row!.DeepClone())
             .ToArray());
     }
 

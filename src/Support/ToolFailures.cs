@@ -20,7 +20,7 @@ public static class ToolFailures
     /// Anything else is logged with the failure it belongs to and returned as that failure and its message.
     /// </remarks>
     /// <param name="logger">Where unexpected failures are logged.</param>
-    /// <param name="failure">Names the tool and its intent, e.g. "upsert_storyboard failed".</param>
+    /// <param name="failure">Names the tool and its intent, e.g. "Could not update the storyboard".</param>
     /// <param name="work">The tool's body.</param>
     public static async Task<string> Run(IErrorLogger logger, string failure, Func<Task<string>> work)
     {
@@ -43,7 +43,7 @@ public static class ToolFailures
         catch (Exception exception)
         {
             logger.AddToErrorLog(exception, failure);
-            // The agent gets the failure and its message, e.g. "upsert_storyboard failed: "
+            // The agent gets the failure and its message, e.g. "Could not update the storyboard: "
             // followed by the exception's text.
             throw new McpException($"{failure}: {exception.Message}");
         }

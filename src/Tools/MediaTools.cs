@@ -126,9 +126,9 @@ public sealed class MediaTools(
 
     [McpServerTool(Name = "link_media")]
     [Description(
-        $"Puts a media file into a slot: a generated card's start image, end image or clip (a video), a supplied-file card's File " +
-        $"(its picture or recording, an image or a video; StartImage is refused on such a card), " +
-        $"a character sheet's image or starter image, an outfit's image, a prop's image (slot Prop, the prop's _id), a prop state's image (slot PropState, the state's _id), a location's main image, a view's image, or the style reference. " +
+        "Puts a media file into a slot: a generated card's start image, end image or clip (a video), a supplied-file card's File " +
+        "(its picture or recording, an image or a video; StartImage is refused on such a card), " +
+        "a character sheet's image or starter image, an outfit's image, a prop's image (slot Prop, the prop's _id), a prop state's image (slot PropState, the state's _id), a location's main image, a view's image, or the style reference. " +
         "Name the file by mediaItemID or by relativePath (a new file is indexed first). Saves at once and returns the slot as stored. A result of a composed prompt becomes the next take for its slot, as on screen. " +
         "Naming a supplied-file card's own start image as its File moves it there as the shot screen's move does: every take of the start image becomes a take of the File slot and the start image slot is emptied."
     )]

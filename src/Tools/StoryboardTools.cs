@@ -54,7 +54,6 @@ public sealed class StoryboardTools
                 throw new McpException("Name the project with projectID.");
             }
 
-            Storyboard created;
             // An ID that points at no stored storyboard counts as none. A new storyboard is then
             // created, and the stale ID is replaced below.
             if (_toolbox.Target.StoryboardID is { } existing
@@ -63,7 +62,7 @@ public sealed class StoryboardTools
                 throw new McpException("This record already has a storyboard. Use get_storyboard to read it.");
             }
 
-            created = await _toolbox.Start.Create(title.Trim(), token);
+            Storyboard created = await _toolbox.Start.Create(title.Trim(), token);
             // This is set only after Create returns, so a failed create leaves the record's
             // storyboard ID as it was.
             _toolbox.Target.StoryboardID = created._id;
