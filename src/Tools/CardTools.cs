@@ -7,7 +7,6 @@ using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 using ModelContextProtocol;
 using ModelContextProtocol.Server;
-using Keyframe = TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model.Keyframe;
 
 namespace TELTATRO.VideoProducerContext.AgentTools.Tools;
 

@@ -13,7 +13,6 @@ using ModelContextProtocol;
 using ModelContextProtocol.Server;
 using Files = TELTATRO.FilesContext.Core.Files;
 using Keys = TELTATRO.FilesContext.Core.Keys;
-using KeyframeMaking = TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model.KeyframeMaking;
 using Model = TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 using Presentations = TELTATRO.VideoProducerContext.Core.Domain.Presentations;
 
