@@ -31,7 +31,7 @@ public static class ReviewPackets
 
     /// <summary>The card's text the take is judged against, one labelled line per field that is written.</summary>
     private static string ShotText(Keyframe card) =>
-        string.Join("\n", new[]
+        string.Join("\n", new (string Label, string? Text)[]
             {
                 ("Prompt", card.Prompt),
                 ("Motion", card.Motion),
@@ -39,8 +39,8 @@ public static class ReviewPackets
                 ("Captions", card.Captions),
                 ("Change from the source", card.ChangeFromSource),
             }
-            .Where(field => !string.IsNullOrWhiteSpace(field.Item2))
-            .Select(field => $"{field.Item1}: {field.Item2!.Trim()}"));
+            .Where(field => !string.IsNullOrWhiteSpace(field.Text))
+            .Select(field => $"{field.Label}: {field.Text!.Trim()}"));
 
     /// <summary>The camera does not move: no camera movement written, or one saying locked or static.</summary>
     private static bool IsLockedOff(Keyframe card) =>
